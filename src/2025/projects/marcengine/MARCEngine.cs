@@ -1341,11 +1341,11 @@ namespace MARCEngine5
 			while (((StreamReader)StreamObject).Peek() > -1)
 			{
 				// Read a large chunk and store it
-				num = ((StreamReader)StreamObject).Read(cbuf, 0, 1024);
+				num = ((StreamReader)StreamObject).Read(cbuf, 0, 1);
 				ipsum.Append(cbuf, 0, num);
 
 				// Check our buffer for an end of record separator
-				endOfRecordIndex = ipsum.ToString().IndexOf('\u001d');
+				endOfRecordIndex = cbuf[0] == '\u001d' ? ipsum.Length - 1 : -1;
 
 				while (endOfRecordIndex > -1)
 				{

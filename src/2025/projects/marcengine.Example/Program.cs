@@ -1,0 +1,44 @@
+using System;
+using System.Reflection;
+using MARCEngine5;
+
+// Does a COM script host's part: creates MARC21 and calls a member of MARC21_Interface by name.
+// mono marcengine.Example.exe [Property=value ...] Member [arg ...]
+class Program
+{
+	static int Main(string[] args)
+	{
+		MARC21_Interface oMARC = new MARC21();
+		Type t = typeof(MARC21_Interface);
+		int k = 0;
+		for (; k < args.Length && args[k].IndexOf('=') > 0 && t.GetProperty(args[k].Substring(0, args[k].IndexOf('='))) != null; k++)
+		{
+			PropertyInfo p = t.GetProperty(args[k].Substring(0, args[k].IndexOf('=')));
+			p.SetValue(oMARC, Convert.ChangeType(args[k].Substring(args[k].IndexOf('=') + 1), p.PropertyType));
+		}
+		if (k == args.Length)
+		{
+			Console.Error.WriteLine("usage: marcengine.Example.exe [Property=value ...] Member [arg ...]");
+			return 1;
+		}
+		object rValue;
+		if (t.GetProperty(args[k]) != null)
+		{
+			rValue = t.GetProperty(args[k]).GetValue(oMARC);
+		}
+		else
+		{
+			MethodInfo m = t.GetMethod(args[k]);
+			ParameterInfo[] lParams = m.GetParameters();
+			object[] lArgs = new object[lParams.Length];
+			for (int i = 0; i < lParams.Length; i++)
+			{
+				lArgs[i] = k + 1 + i < args.Length ? Convert.ChangeType(args[k + 1 + i], lParams[i].ParameterType) : lParams[i].DefaultValue;
+			}
+			rValue = m.Invoke(oMARC, lArgs);
+		}
+		Console.WriteLine(rValue);
+		Console.WriteLine("GetError: " + oMARC.GetError);
+		return 0;
+	}
+}
