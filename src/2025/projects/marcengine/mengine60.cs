@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace mengine60
 {
@@ -19,17 +20,18 @@ namespace mengine60
 
 		public void CharacterConversion(string sSource, string sDest, int codepage)
 		{
-			throw new NotSupportedException();
+			int iError;
+			Rewrite(sSource, sDest, true, true, codepage == 2 ? 1 : codepage == 3 ? 0 : -1, false, out iError);
 		}
 
 		public int ReadMarc(ref string sSource, ref string sDest, out int iError, int lSet = 1)
 		{
-			throw new NotSupportedException();
+			return Rewrite(sSource, sDest, true, false, lSet == 4 ? 1 : lSet == 5 ? 0 : -1, lSet == 2, out iError);
 		}
 
 		public int ReadMnemonic(ref string sSource, ref string sDest, out int iError, int lSet = 1)
 		{
-			throw new NotSupportedException();
+			return Rewrite(sSource, sDest, false, true, lSet == 2 ? 1 : lSet == 3 ? 0 : -1, false, out iError);
 		}
 
 		public int ReadMARCXML(ref string sSource, ref string sDest, bool bNamespace, out int iError)
@@ -84,12 +86,329 @@ namespace mengine60
 
 		public int RecognizeUTF8(char[] chars, bool bBytes = true)
 		{
-			throw new NotSupportedException();
+			for (int i = 0; i < chars.Length; i++)
+			{
+				if (chars[i] > '\xFF')
+				{
+					return 1;
+				}
+				if (bBytes && chars[i] >= '\xC2' && chars[i] <= '\xF4')
+				{
+					int n = chars[i] < '\xE0' ? 1 : chars[i] < '\xF0' ? 2 : 3;
+					int k = 1;
+					while (k <= n && i + k < chars.Length && chars[i + k] >= '\x80' && chars[i + k] <= '\xBF')
+					{
+						k++;
+					}
+					if (k > n)
+					{
+						return 1;
+					}
+				}
+			}
+			return 0;
 		}
 
 		public string CatchEntities(string sString, int lSet, bool bMnemonics)
 		{
-			throw new NotSupportedException();
+			if (bMnemonics)
+			{
+				sString = lSet == 2 ? Utf8Text(Unmnemonic(Utf8Bytes(sString), true)) : Unmnemonic(sString, false);
+			}
+			return Regex.Replace(sString, "&#(x[0-9A-Fa-f]+|[0-9]+);", m =>
+			{
+				string sChar = char.ConvertFromUtf32(m.Groups[1].Value[0] == 'x' ? Convert.ToInt32(m.Groups[1].Value.Substring(1), 16) : Convert.ToInt32(m.Groups[1].Value));
+				return lSet == 2 ? sChar : FromUnicode(sChar);
+			});
+		}
+
+		// MARC-8 (Latin) by byte: its mnemonic and its Unicode character, from marc8-latin.tsv; combining marks are E0-FE.
+		private static string[] aNames = new string[256];
+		private static char[] aUnicode = new char[256];
+		private static Encoding Latin1 = Encoding.GetEncoding(28591);
+
+		static mengine60()
+		{
+			using (StreamReader SR = new StreamReader(typeof(mengine60).Assembly.GetManifestResourceStream("marc8-latin.tsv")))
+			{
+				while (SR.Peek() > -1)
+				{
+					string[] aRow = SR.ReadLine().Split('\t');
+					if (aRow.Length == 3 && !aRow[0].StartsWith("#"))
+					{
+						int b = Convert.ToInt32(aRow[0], 16);
+						aNames[b] = aRow[1] == "-" ? null : aRow[1];
+						aUnicode[b] = aRow[2] == "-" ? '\0' : (char)Convert.ToInt32(aRow[2], 16);
+					}
+				}
+			}
+		}
+
+		// Records are held as lists of {tag, data}, the leader first as "LDR"; data are byte strings (one char a byte).
+		private static string Utf8Text(string sBytes)
+		{
+			return Encoding.UTF8.GetString(Latin1.GetBytes(sBytes));
+		}
+
+		private static string Utf8Bytes(string sText)
+		{
+			return Latin1.GetString(Encoding.UTF8.GetBytes(sText));
+		}
+
+		private static bool IsControl(string sTag)
+		{
+			return sTag == "LDR" || sTag.StartsWith("00");
+		}
+
+		private int Rewrite(string sSource, string sDest, bool bFromMarc, bool bToMarc, int iToUtf8, bool bRaw, out int iError)
+		{
+			iError = 0;
+			List<List<string[]>> lRecords = Records(File.ReadAllBytes(sSource), bFromMarc, ref iError);
+			StringBuilder sb = new StringBuilder();
+			foreach (List<string[]> r in lRecords)
+			{
+				if (iToUtf8 > -1)
+				{
+					Recode(r, iToUtf8 == 1);
+				}
+				sb.Append(bToMarc ? WriteMarc(r) : WriteMnemonic(r, !bRaw && r[0][1][9] != 'a'));
+			}
+			File.WriteAllBytes(sDest, Latin1.GetBytes(sb.ToString()));
+			return lRecords.Count;
+		}
+
+		private List<List<string[]>> Records(byte[] bData, bool IsMarc, ref int iError)
+		{
+			List<List<string[]>> lRecords = new List<List<string[]>>();
+			List<string[]> r;
+			string s = Latin1.GetString(bData);
+			if (IsMarc)
+			{
+				foreach (string sRecord in s.Split('\x1D'))
+				{
+					if (sRecord.Trim().Length > 0)
+					{
+						r = ParseMarc(sRecord.TrimStart());
+						if (r == null) iError++; else lRecords.Add(r);
+					}
+				}
+				return lRecords;
+			}
+			List<string> lLines = new List<string>();
+			foreach (string sLine in (s.StartsWith("\xEF\xBB\xBF") ? s.Substring(3) : s).Replace("\r", "").Split('\n'))
+			{
+				if (sLine.StartsWith("="))
+				{
+					lLines.Add(sLine);
+				}
+				else if (sLine.Trim().Length == 0 && lLines.Count > 0)
+				{
+					r = ParseMnemonic(lLines);
+					if (r == null) iError++; else lRecords.Add(r);
+					lLines.Clear();
+				}
+			}
+			if (lLines.Count > 0)
+			{
+				r = ParseMnemonic(lLines);
+				if (r == null) iError++; else lRecords.Add(r);
+			}
+			return lRecords;
+		}
+
+		private List<string[]> ParseMarc(string s)
+		{
+			int iEnd = s.IndexOf('\x1E');
+			if (iEnd < 24 || (iEnd - 24) % 12 != 0)
+			{
+				return null;
+			}
+			int n = (iEnd - 24) / 12;
+			string[] aData = s.Substring(iEnd + 1).Split('\x1E');
+			if (aData.Length <= n)
+			{
+				return null;
+			}
+			List<string[]> r = new List<string[]>();
+			r.Add(new string[] { "LDR", s.Substring(0, 24) });
+			for (int i = 0; i < n; i++)
+			{
+				r.Add(new string[] { s.Substring(24 + i * 12, 3), aData[i] });
+			}
+			return r;
+		}
+
+		private List<string[]> ParseMnemonic(List<string> lLines)
+		{
+			if (!lLines[0].StartsWith("=LDR"))
+			{
+				return null;
+			}
+			bool bUtf8 = lLines[0].Length > 15 && lLines[0][15] == 'a';
+			List<string[]> r = new List<string[]>();
+			foreach (string sLine in lLines)
+			{
+				string sTag = (sLine + "   ").Substring(1, 3);
+				string sData = sLine.Length > 6 ? sLine.Substring(6) : "";
+				int k = Math.Min(2, sData.Length);
+				sData = IsControl(sTag) ? sData.Replace('\\', ' ') : sData.Substring(0, k).Replace('\\', ' ') + sData.Substring(k).Replace('$', '\x1F');
+				r.Add(new string[] { sTag, Unmnemonic(sData, bUtf8) });
+			}
+			r[0][1] = r[0][1].PadRight(24);
+			return r;
+		}
+
+		private string WriteMarc(List<string[]> r)
+		{
+			StringBuilder sDirectory = new StringBuilder();
+			StringBuilder sData = new StringBuilder();
+			for (int i = 1; i < r.Count; i++)
+			{
+				sDirectory.Append(r[i][0] + (r[i][1].Length + 1).ToString("D4") + sData.Length.ToString("D5"));
+				sData.Append(r[i][1] + "\x1E");
+			}
+			int iBase = 24 + sDirectory.Length + 1;
+			return (iBase + sData.Length + 1).ToString("D5") + r[0][1].Substring(5, 7) + iBase.ToString("D5") + r[0][1].Substring(17, 7) + sDirectory + "\x1E" + sData + "\x1D";
+		}
+
+		private string WriteMnemonic(List<string[]> r, bool bMnemonics)
+		{
+			StringBuilder sb = new StringBuilder();
+			foreach (string[] aField in r)
+			{
+				string s = aField[1];
+				int k = Math.Min(2, s.Length);
+				s = IsControl(aField[0]) ? Escape(s, true, bMnemonics) : s.Substring(0, k).Replace(' ', '\\') + Escape(s.Substring(k), false, bMnemonics);
+				sb.Append("=" + aField[0] + "  " + s + Environment.NewLine);
+			}
+			return sb.Append(Environment.NewLine).ToString();
+		}
+
+		private string Escape(string s, bool bControl, bool bMnemonics)
+		{
+			StringBuilder sb = new StringBuilder();
+			foreach (char c in s)
+			{
+				if (c == '\x1F' && !bControl)
+				{
+					sb.Append('$');
+				}
+				else if (c == ' ' && bControl)
+				{
+					sb.Append('\\');
+				}
+				else if (c == '$' || c == '{' || c == '}' || (c == '\\' && bControl) || (bMnemonics && (c < ' ' || c > '\x7F')))
+				{
+					sb.Append("{" + (aNames[c] ?? ((int)c).ToString("X2")) + "}");
+				}
+				else
+				{
+					sb.Append(c);
+				}
+			}
+			return sb.ToString();
+		}
+
+		// Mnemonics and {HH} to bytes: MARC-8 bytes, or (bUtf8) the UTF-8 bytes of their characters, combining marks after the letter that follows.
+		private string Unmnemonic(string s, bool bUtf8)
+		{
+			StringBuilder sb = new StringBuilder();
+			string sMarks = "";
+			int iLen;
+			for (int i = 0; i < s.Length; i += iLen)
+			{
+				int iEnd = s[i] == '{' ? s.IndexOf('}', i) : -1;
+				string sName = iEnd > 0 ? s.Substring(i + 1, iEnd - i - 1) : "";
+				int b = Array.IndexOf(aNames, sName);
+				string sPiece;
+				iLen = sName.Length + 2;
+				if (b > -1)
+				{
+					sPiece = bUtf8 && aUnicode[b] != '\0' ? Utf8Bytes(aUnicode[b].ToString()) : ((char)b).ToString();
+				}
+				else if (Regex.IsMatch(sName, "^[0-9A-Fa-f]{2}$"))
+				{
+					sPiece = ((char)Convert.ToInt32(sName, 16)).ToString();
+				}
+				else
+				{
+					iLen = 1;
+					while (bUtf8 && s[i] >= '\xC0' && i + iLen < s.Length && s[i + iLen] >= '\x80' && s[i + iLen] < '\xC0')
+					{
+						iLen++;
+					}
+					sPiece = s.Substring(i, iLen);
+				}
+				if (bUtf8 && b >= 0xE0)
+				{
+					sMarks += sPiece;
+				}
+				else
+				{
+					sb.Append(sPiece + sMarks);
+					sMarks = "";
+				}
+			}
+			return sb.Append(sMarks).ToString();
+		}
+
+		private void Recode(List<string[]> r, bool bToUtf8)
+		{
+			if ((r[0][1][9] == 'a') == bToUtf8)
+			{
+				return;
+			}
+			for (int i = 1; i < r.Count; i++)
+			{
+				r[i][1] = bToUtf8 ? Utf8Bytes(ToUnicode(r[i][1])) : FromUnicode(Utf8Text(r[i][1]));
+			}
+			r[0][1] = r[0][1].Substring(0, 9) + (bToUtf8 ? "a" : " ") + r[0][1].Substring(10);
+		}
+
+		private string ToUnicode(string s)
+		{
+			StringBuilder sb = new StringBuilder();
+			string sMarks = "";
+			foreach (char c in s)
+			{
+				char u = c > '\x7F' && aUnicode[c] != '\0' ? aUnicode[c] : c;
+				if (c >= '\xE0' && u != c)
+				{
+					sMarks += u;
+				}
+				else
+				{
+					sb.Append(u + sMarks);
+					sMarks = "";
+				}
+			}
+			return CatchEntities(sb.Append(sMarks).ToString(), 2, false);
+		}
+
+		private string FromUnicode(string s)
+		{
+			s = s.Normalize(NormalizationForm.FormD);
+			StringBuilder sb = new StringBuilder();
+			for (int i = 0; i < s.Length; i++)
+			{
+				int j = i + 1;
+				while (j < s.Length && Marc8(s[j]) >= 0xE0)
+				{
+					j++;
+				}
+				for (int k = i + 1; k < j; k++)
+				{
+					sb.Append((char)Marc8(s[k]));
+				}
+				sb.Append(Marc8(s[i]) > -1 ? ((char)Marc8(s[i])).ToString() : "&#x" + ((int)s[i]).ToString("X4") + ";");
+				i = j - 1;
+			}
+			return sb.ToString();
+		}
+
+		private int Marc8(char u)
+		{
+			return u < '\x80' ? u : Array.IndexOf(aUnicode, u);
 		}
 	}
 }
