@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using System.Diagnostics;
+using System.Xml;
+using System.Xml.Xsl;
 using System.Text.RegularExpressions;
 
 namespace mengine60
@@ -36,32 +39,125 @@ namespace mengine60
 
 		public int ReadMARCXML(ref string sSource, ref string sDest, bool bNamespace, out int iError)
 		{
-			throw new NotSupportedException();
+			iError = 0;
+			List<List<string[]>> lRecords = Records(File.ReadAllBytes(sSource), true, ref iError);
+			string p = bNamespace ? "marc" : "";
+			string ns = "http://www.loc.gov/MARC21/slim";
+			XmlWriterSettings xs = new XmlWriterSettings();
+			xs.Indent = true;
+			xs.Encoding = new UTF8Encoding(false);
+			using (XmlWriter w = XmlWriter.Create(sDest, xs))
+			{
+				w.WriteStartElement(p, "collection", ns);
+				foreach (List<string[]> r in lRecords)
+				{
+					Recode(r, true);
+					w.WriteStartElement(p, "record", ns);
+					w.WriteElementString(p, "leader", ns, r[0][1]);
+					for (int i = 1; i < r.Count; i++)
+					{
+						string s = Utf8Text(r[i][1]);
+						w.WriteStartElement(p, IsControl(r[i][0]) ? "controlfield" : "datafield", ns);
+						w.WriteAttributeString("tag", r[i][0]);
+						if (IsControl(r[i][0]))
+						{
+							w.WriteString(s);
+						}
+						else
+						{
+							s = s.PadRight(2);
+							w.WriteAttributeString("ind1", s.Substring(0, 1));
+							w.WriteAttributeString("ind2", s.Substring(1, 1));
+							string[] aSubfields = s.Split('\x1F');
+							for (int k = 1; k < aSubfields.Length; k++)
+							{
+								if (aSubfields[k].Length > 0)
+								{
+									w.WriteStartElement(p, "subfield", ns);
+									w.WriteAttributeString("code", aSubfields[k].Substring(0, 1));
+									w.WriteString(aSubfields[k].Substring(1));
+									w.WriteEndElement();
+								}
+							}
+						}
+						w.WriteEndElement();
+					}
+					w.WriteEndElement();
+				}
+				w.WriteEndElement();
+			}
+			return lRecords.Count;
 		}
 
 		public int ReadXMLtoXML(ref string sSource, ref string sDest, ref string sXSLT, out int iError)
 		{
-			throw new NotSupportedException();
+			iError = -1;
+			if (Transform(sSource, sXSLT, sDest))
+			{
+				iError = 0;
+				return 1;
+			}
+			return 0;
 		}
 
 		public int ReadMARCXMLtoMARC(ref string sSource, ref string sDest, ref string sXSLT, out int iError, int lSet)
 		{
-			throw new NotSupportedException();
+			string sTemp = TempFile();
+			int rValue = 0;
+			iError = -1;
+			if (Transform(sSource, sXSLT, sTemp))
+			{
+				rValue = ReadMnemonic(ref sTemp, ref sDest, out iError, lSet);
+			}
+			File.Delete(sTemp);
+			return rValue;
 		}
 
 		public string ReadMARCXMLStreamtoMARC(string sXML, string sXSLT, bool bRemote, out int iError, int lSet)
 		{
-			throw new NotSupportedException();
+			string sSource = TempFile();
+			string sDest = TempFile();
+			string sStylesheet = bRemote ? TempFile() : sXSLT;
+			File.WriteAllText(sSource, sXML, new UTF8Encoding(false));
+			if (bRemote)
+			{
+				new System.Net.WebClient().DownloadFile(sXSLT, sStylesheet);
+			}
+			ReadMARCXMLtoMARC(ref sSource, ref sDest, ref sStylesheet, out iError, lSet);
+			string sRecords = File.Exists(sDest) ? Encoding.GetEncoding(lSet == 2 ? 65001 : 1252).GetString(File.ReadAllBytes(sDest)) : "";
+			File.Delete(sSource);
+			File.Delete(sDest);
+			if (bRemote)
+			{
+				File.Delete(sStylesheet);
+			}
+			return sRecords;
 		}
 
 		public int ReadXMLtoMARC(ref string sSource, ref string sDest, ref string sXSLT, ref string sMARCXSLT, out int iError, int lSet)
 		{
-			throw new NotSupportedException();
+			string sTemp = TempFile();
+			int rValue = 0;
+			iError = -1;
+			if (Transform(sSource, sXSLT, sTemp))
+			{
+				rValue = ReadMARCXMLtoMARC(ref sTemp, ref sDest, ref sMARCXSLT, out iError, lSet);
+			}
+			File.Delete(sTemp);
+			return rValue;
 		}
 
 		public int ReadMARCtoXML(ref string sSource, ref string sDest, ref string sXSLT, out int iError)
 		{
-			throw new NotSupportedException();
+			string sTemp = TempFile();
+			int rValue = ReadMARCXML(ref sSource, ref sTemp, true, out iError);
+			if (!Transform(sTemp, sXSLT, sDest))
+			{
+				rValue = 0;
+				iError = -1;
+			}
+			File.Delete(sTemp);
+			return rValue;
 		}
 
 		public int Split_MARCFile(ref string sSource, ref string sDest, int records)
@@ -120,6 +216,48 @@ namespace mengine60
 				string sChar = char.ConvertFromUtf32(m.Groups[1].Value[0] == 'x' ? Convert.ToInt32(m.Groups[1].Value.Substring(1), 16) : Convert.ToInt32(m.Groups[1].Value));
 				return lSet == 2 ? sChar : FromUnicode(sChar);
 			});
+		}
+
+		private string TempFile()
+		{
+			return Path.Combine(local_TempPath.Length > 0 ? local_TempPath : Path.GetTempPath(), Guid.NewGuid().ToString() + ".tmp");
+		}
+
+		// MSXML: .NET's own XSLT processor; SAXON: Saxon-HE run with java. A failure leaves the processor's message in XSLTError.
+		private bool Transform(string sSource, string sXSLT, string sDest)
+		{
+			XSLTError = "";
+			try
+			{
+				if (Set_XSLT_Engine == XSLT_ENGINE.SAXON)
+				{
+					string sJar = Environment.GetEnvironmentVariable("SAXON_JAR");
+					ProcessStartInfo pInfo = new ProcessStartInfo("java", "-cp \"" + (string.IsNullOrEmpty(sJar) ? "/usr/share/java/Saxon-HE.jar" : sJar) + "\" net.sf.saxon.Transform \"-s:" + sSource + "\" \"-xsl:" + sXSLT + "\" \"-o:" + sDest + "\"");
+					pInfo.UseShellExecute = false;
+					pInfo.RedirectStandardError = true;
+					using (Process pSaxon = Process.Start(pInfo))
+					{
+						string sMessage = pSaxon.StandardError.ReadToEnd();
+						pSaxon.WaitForExit();
+						if (pSaxon.ExitCode != 0)
+						{
+							throw new Exception(sMessage.Trim());
+						}
+					}
+				}
+				else
+				{
+					XslCompiledTransform xslt = new XslCompiledTransform();
+					xslt.Load(sXSLT);
+					xslt.Transform(sSource, sDest);
+				}
+				return true;
+			}
+			catch (Exception ex)
+			{
+				XSLTError = ex.Message;
+				return false;
+			}
 		}
 
 		// MARC-8 (Latin) by byte: its mnemonic and its Unicode character, from marc8-latin.tsv; combining marks are E0-FE.
