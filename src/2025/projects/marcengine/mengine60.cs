@@ -162,22 +162,116 @@ namespace mengine60
 
 		public int Split_MARCFile(ref string sSource, ref string sDest, int records)
 		{
-			throw new NotSupportedException();
+			MatchCollection lRecords = Regex.Matches(Latin1.GetString(File.ReadAllBytes(sSource)), "[^\x1D]*\x1D");
+			Directory.CreateDirectory(sDest);
+			int iFiles = 0;
+			for (int i = 0; i < lRecords.Count; i += records, iFiles++)
+			{
+				StringBuilder sb = new StringBuilder();
+				for (int k = i; k < i + records && k < lRecords.Count; k++)
+				{
+					sb.Append(lRecords[k].Value);
+				}
+				File.WriteAllBytes(Path.Combine(sDest, "msplit" + iFiles.ToString("D8") + ".mrc"), Latin1.GetBytes(sb.ToString()));
+			}
+			return iFiles;
 		}
 
 		public void Join_MARCFile(ref string sSource, ref string sDest)
 		{
-			throw new NotSupportedException();
+			using (FileStream FS = File.Create(sDest))
+			{
+				foreach (string sFile in sSource.Split(';'))
+				{
+					if (sFile.Trim().Length > 0)
+					{
+						byte[] bData = File.ReadAllBytes(sFile.Trim());
+						FS.Write(bData, 0, bData.Length);
+					}
+				}
+			}
 		}
 
 		public int Delimited_Output(ref string sSource, ref string sDest, ref string sArgs, bool IsMarc)
 		{
-			throw new NotSupportedException();
+			if (!File.Exists(sSource))
+			{
+				return -99;
+			}
+			string sText = Delimited(File.ReadAllBytes(sSource), sArgs, IsMarc);
+			if (sText == null)
+			{
+				return -1;
+			}
+			File.WriteAllText(sDest, sText, new UTF8Encoding(false));
+			return 0;
 		}
 
 		public string Delimited_Output_Stream(ref string sSource, ref string sArgs, bool IsMarc)
 		{
-			throw new NotSupportedException();
+			return Delimited(Encoding.GetEncoding(IsMarc && RecognizeUTF8(sSource.ToCharArray(), false) == 0 ? 1252 : 65001).GetBytes(sSource), sArgs, IsMarc) ?? "";
+		}
+
+		// A line a record: for each spec (LDR, 001, 245, 245$a) its values joined by ';', the specs separated by a tab; null when sArgs names no field.
+		private string Delimited(byte[] bData, string sArgs, bool IsMarc)
+		{
+			List<string> lSpecs = new List<string>();
+			foreach (string sSpec in sArgs.Split(','))
+			{
+				if (sSpec.Trim().Length > 0)
+				{
+					lSpecs.Add(sSpec.Trim());
+				}
+			}
+			if (lSpecs.Count == 0)
+			{
+				return null;
+			}
+			int iError = 0;
+			StringBuilder sb = new StringBuilder();
+			foreach (List<string[]> r in Records(bData, IsMarc, ref iError))
+			{
+				Recode(r, true);
+				List<string> lColumns = new List<string>();
+				foreach (string sSpec in lSpecs)
+				{
+					List<string> lValues = new List<string>();
+					string sCode = sSpec.Length > 4 ? sSpec.Substring(4, 1) : "";
+					foreach (string[] aField in r)
+					{
+						if (aField[0] != sSpec.Substring(0, Math.Min(3, sSpec.Length)))
+						{
+							continue;
+						}
+						string sData = Utf8Text(aField[1]);
+						if (IsControl(aField[0]))
+						{
+							lValues.Add(sData);
+							continue;
+						}
+						List<string> lSubfields = new List<string>();
+						string[] aSubfields = sData.Split('\x1F');
+						for (int k = 1; k < aSubfields.Length; k++)
+						{
+							if (aSubfields[k].Length > 0 && (sCode == "" || aSubfields[k].Substring(0, 1) == sCode))
+							{
+								lSubfields.Add(aSubfields[k].Substring(1));
+							}
+						}
+						if (sCode == "")
+						{
+							lValues.Add(string.Join(" ", lSubfields.ToArray()));
+						}
+						else
+						{
+							lValues.AddRange(lSubfields);
+						}
+					}
+					lColumns.Add(string.Join(";", lValues.ToArray()));
+				}
+				sb.Append(string.Join("\t", lColumns.ToArray()) + Environment.NewLine);
+			}
+			return sb.ToString();
 		}
 
 		public int RecognizeUTF8(char[] chars, bool bBytes = true)
