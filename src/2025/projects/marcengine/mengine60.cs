@@ -411,39 +411,43 @@ namespace mengine60
 
 		private List<List<string[]>> Records(byte[] bData, bool IsMarc, ref int iError)
 		{
-			List<List<string[]>> lRecords = new List<List<string[]>>();
-			List<string[]> r;
 			string s = Latin1.GetString(bData);
+			List<string> lChunks = new List<string>();
 			if (IsMarc)
 			{
-				foreach (string sRecord in s.Split('\x1D'))
+				lChunks.AddRange(s.Split('\x1D'));
+			}
+			else
+			{
+				StringBuilder sb = new StringBuilder();
+				foreach (string sLine in ((s.StartsWith("\xEF\xBB\xBF") ? s.Substring(3) : s) + "\n").Replace("\r", "").Split('\n'))
 				{
-					if (sRecord.Trim().Length > 0)
+					if (sLine.StartsWith("="))
 					{
-						r = ParseMarc(sRecord.TrimStart());
-						if (r == null) iError++; else lRecords.Add(r);
+						sb.Append(sLine + "\n");
+					}
+					else if (sLine.Trim().Length == 0)
+					{
+						lChunks.Add(sb.ToString());
+						sb.Length = 0;
 					}
 				}
-				return lRecords;
 			}
-			List<string> lLines = new List<string>();
-			foreach (string sLine in (s.StartsWith("\xEF\xBB\xBF") ? s.Substring(3) : s).Replace("\r", "").Split('\n'))
+			List<List<string[]>> lRecords = new List<List<string[]>>();
+			foreach (string sChunk in lChunks)
 			{
-				if (sLine.StartsWith("="))
+				if (sChunk.Trim().Length > 0)
 				{
-					lLines.Add(sLine);
+					List<string[]> r = IsMarc ? ParseMarc(sChunk.TrimStart()) : ParseMnemonic(sChunk.TrimEnd('\n').Split('\n'));
+					if (r == null)
+					{
+						iError++;
+					}
+					else
+					{
+						lRecords.Add(r);
+					}
 				}
-				else if (sLine.Trim().Length == 0 && lLines.Count > 0)
-				{
-					r = ParseMnemonic(lLines);
-					if (r == null) iError++; else lRecords.Add(r);
-					lLines.Clear();
-				}
-			}
-			if (lLines.Count > 0)
-			{
-				r = ParseMnemonic(lLines);
-				if (r == null) iError++; else lRecords.Add(r);
 			}
 			return lRecords;
 		}
@@ -470,15 +474,15 @@ namespace mengine60
 			return r;
 		}
 
-		private List<string[]> ParseMnemonic(List<string> lLines)
+		private List<string[]> ParseMnemonic(string[] aLines)
 		{
-			if (!lLines[0].StartsWith("=LDR"))
+			if (!aLines[0].StartsWith("=LDR"))
 			{
 				return null;
 			}
-			bool bUtf8 = lLines[0].Length > 15 && lLines[0][15] == 'a';
+			bool bUtf8 = aLines[0].Length > 15 && aLines[0][15] == 'a';
 			List<string[]> r = new List<string[]>();
-			foreach (string sLine in lLines)
+			foreach (string sLine in aLines)
 			{
 				string sTag = (sLine + "   ").Substring(1, 3);
 				string sData = sLine.Length > 6 ? sLine.Substring(6) : "";
