@@ -636,7 +636,8 @@ namespace mengine60
 				{
 					sb.Append((char)Marc8(s[k]));
 				}
-				sb.Append(Marc8(s[i]) > -1 ? ((char)Marc8(s[i])).ToString() : "&#x" + ((int)s[i]).ToString("X4") + ";");
+				int b = Marc8(s[i]);
+				sb.Append(b > -1 ? ((char)b).ToString() : "&#x" + ((int)s[i]).ToString("X4") + ";");
 				i = j - 1;
 			}
 			return sb.ToString();
