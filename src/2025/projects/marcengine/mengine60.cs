@@ -555,14 +555,14 @@ namespace mengine60
 			{
 				int iEnd = s[i] == '{' ? s.IndexOf('}', i) : -1;
 				string sName = iEnd > 0 ? s.Substring(i + 1, iEnd - i - 1) : "";
-				int b = Array.IndexOf(aNames, sName);
+				int b = iEnd > 0 ? Array.IndexOf(aNames, sName) : -1;
 				string sPiece;
 				iLen = sName.Length + 2;
 				if (b > -1)
 				{
 					sPiece = bUtf8 && aUnicode[b] != '\0' ? Utf8Bytes(aUnicode[b].ToString()) : ((char)b).ToString();
 				}
-				else if (Regex.IsMatch(sName, "^[0-9A-Fa-f]{2}$"))
+				else if (iEnd > 0 && Regex.IsMatch(sName, "^[0-9A-Fa-f]{2}$"))
 				{
 					sPiece = ((char)Convert.ToInt32(sName, 16)).ToString();
 				}
