@@ -68,16 +68,12 @@ namespace mengine60
 							s = s.PadRight(2);
 							w.WriteAttributeString("ind1", s.Substring(0, 1));
 							w.WriteAttributeString("ind2", s.Substring(1, 1));
-							string[] aSubfields = s.Split('\x1F');
-							for (int k = 1; k < aSubfields.Length; k++)
+							foreach (string sSubfield in Subfields(s))
 							{
-								if (aSubfields[k].Length > 0)
-								{
-									w.WriteStartElement(p, "subfield", ns);
-									w.WriteAttributeString("code", aSubfields[k].Substring(0, 1));
-									w.WriteString(aSubfields[k].Substring(1));
-									w.WriteEndElement();
-								}
+								w.WriteStartElement(p, "subfield", ns);
+								w.WriteAttributeString("code", sSubfield.Substring(0, 1));
+								w.WriteString(sSubfield.Substring(1));
+								w.WriteEndElement();
 							}
 						}
 						w.WriteEndElement();
@@ -236,10 +232,11 @@ namespace mengine60
 				foreach (string sSpec in lSpecs)
 				{
 					List<string> lValues = new List<string>();
+					string sTag = sSpec.Substring(0, Math.Min(3, sSpec.Length));
 					string sCode = sSpec.Length > 4 ? sSpec.Substring(4, 1) : "";
 					foreach (string[] aField in r)
 					{
-						if (aField[0] != sSpec.Substring(0, Math.Min(3, sSpec.Length)))
+						if (aField[0] != sTag)
 						{
 							continue;
 						}
@@ -250,12 +247,11 @@ namespace mengine60
 							continue;
 						}
 						List<string> lSubfields = new List<string>();
-						string[] aSubfields = sData.Split('\x1F');
-						for (int k = 1; k < aSubfields.Length; k++)
+						foreach (string sSubfield in Subfields(sData))
 						{
-							if (aSubfields[k].Length > 0 && (sCode == "" || aSubfields[k].Substring(0, 1) == sCode))
+							if (sCode == "" || sSubfield.Substring(0, 1) == sCode)
 							{
-								lSubfields.Add(aSubfields[k].Substring(1));
+								lSubfields.Add(sSubfield.Substring(1));
 							}
 						}
 						if (sCode == "")
@@ -385,6 +381,15 @@ namespace mengine60
 		private static string Utf8Bytes(string sText)
 		{
 			return Latin1.GetString(Encoding.UTF8.GetBytes(sText));
+		}
+
+		// A data field's subfields after its indicators, each its code then its data; empty ones passed over.
+		private static List<string> Subfields(string sData)
+		{
+			List<string> lSubfields = new List<string>(sData.Split('\x1F'));
+			lSubfields.RemoveAt(0);
+			lSubfields.RemoveAll(sSubfield => sSubfield.Length == 0);
+			return lSubfields;
 		}
 
 		private static bool IsControl(string sTag)
@@ -627,18 +632,15 @@ namespace mengine60
 			StringBuilder sb = new StringBuilder();
 			for (int i = 0; i < s.Length; i++)
 			{
-				int j = i + 1;
-				while (j < s.Length && Marc8(s[j]) >= 0xE0)
+				char c = s[i];
+				int b = Marc8(c);
+				int iMark;
+				while (i + 1 < s.Length && (iMark = Marc8(s[i + 1])) >= 0xE0)
 				{
-					j++;
+					sb.Append((char)iMark);
+					i++;
 				}
-				for (int k = i + 1; k < j; k++)
-				{
-					sb.Append((char)Marc8(s[k]));
-				}
-				int b = Marc8(s[i]);
-				sb.Append(b > -1 ? ((char)b).ToString() : "&#x" + ((int)s[i]).ToString("X4") + ";");
-				i = j - 1;
+				sb.Append(b > -1 ? ((char)b).ToString() : "&#x" + ((int)c).ToString("X4") + ";");
 			}
 			return sb.ToString();
 		}
