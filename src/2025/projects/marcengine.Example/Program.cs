@@ -11,9 +11,9 @@ class Program
 		MARC21_Interface oMARC = new MARC21();
 		Type t = typeof(MARC21_Interface);
 		int k = 0;
-		for (; k < args.Length && args[k].IndexOf('=') > 0 && t.GetProperty(args[k].Substring(0, args[k].IndexOf('='))) != null; k++)
+		PropertyInfo p;
+		for (; k < args.Length && args[k].IndexOf('=') > 0 && (p = t.GetProperty(args[k].Split('=')[0])) != null; k++)
 		{
-			PropertyInfo p = t.GetProperty(args[k].Substring(0, args[k].IndexOf('=')));
 			p.SetValue(oMARC, Convert.ChangeType(args[k].Substring(args[k].IndexOf('=') + 1), p.PropertyType));
 		}
 		if (k == args.Length)
@@ -22,9 +22,10 @@ class Program
 			return 1;
 		}
 		object rValue;
-		if (t.GetProperty(args[k]) != null)
+		PropertyInfo pMember = t.GetProperty(args[k]);
+		if (pMember != null)
 		{
-			rValue = t.GetProperty(args[k]).GetValue(oMARC);
+			rValue = pMember.GetValue(oMARC);
 		}
 		else
 		{
