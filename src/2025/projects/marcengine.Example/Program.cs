@@ -16,20 +16,20 @@ class Program
 		{
 			p.SetValue(oMARC, Convert.ChangeType(args[k].Substring(args[k].IndexOf('=') + 1), p.PropertyType));
 		}
-		if (k == args.Length)
+		PropertyInfo pMember = k < args.Length ? t.GetProperty(args[k]) : null;
+		MethodInfo m = k < args.Length ? t.GetMethod(args[k]) : null;
+		if (pMember == null && (m == null || Array.Exists(m.GetParameters(), x => !x.IsOptional && x.Position >= args.Length - k - 1)))
 		{
 			Console.Error.WriteLine("usage: marcengine.Example.exe [Property=value ...] Member [arg ...]");
 			return 1;
 		}
 		object rValue;
-		PropertyInfo pMember = t.GetProperty(args[k]);
 		if (pMember != null)
 		{
 			rValue = pMember.GetValue(oMARC);
 		}
 		else
 		{
-			MethodInfo m = t.GetMethod(args[k]);
 			ParameterInfo[] lParams = m.GetParameters();
 			object[] lArgs = new object[lParams.Length];
 			for (int i = 0; i < lParams.Length; i++)

@@ -100,11 +100,11 @@ public class EngineTests
 		m.ConvertFile(sUtf8, sBack, MARC21.MARC8_SET);
 		Assert.Equal(File.ReadAllBytes(sMarc), File.ReadAllBytes(sBack));
 
-		string sGreek = MakeMarc(UTF8.Replace("café", "\u03A9"));
+		string sGreek = MakeMarc(UTF8.Replace("café", "\u03A9 \U0001F600"));
 		m.ConvertFile(sGreek, sBack, MARC21.MARC8_SET);
-		Assert.Contains("&#x03A9;", Bytes(sBack));
+		Assert.Contains("&#x03A9; &#x1F600;", Bytes(sBack));
 		m.ConvertFile(sBack, sUtf8, MARC21.UTF8_SET);
-		Assert.Contains("\u03A9.", File.ReadAllText(sUtf8));
+		Assert.Contains("\u03A9 \U0001F600.", File.ReadAllText(sUtf8));
 	}
 
 	[Fact]
@@ -127,10 +127,19 @@ public class EngineTests
 		Assert.Equal(-99, m.Add_Field(sMrk + ".missing", "=020"));
 		Assert.Equal(-99, m.Delete_Field(sMrk + ".missing", "=020"));
 
+		File.WriteAllText(sMrk, MARC8 + "\n" + MARC8.TrimEnd('\n'));
+		Assert.Equal(2, m.Add_Field(sMrk, "=500  \\\\$aNote."));
+		Assert.Equal(Lines(MARC8 + MARC8).Replace(Lines("\n\n"), Lines("\n=500  \\\\$aNote.\n\n")), File.ReadAllText(sMrk));
+		File.WriteAllText(sMrk, "12345 not a record");
+		Assert.Equal(0, m.Add_Field(sMrk, "=500  \\\\$aNote."));
+		Assert.Equal(0, m.Delete_Field(sMrk, "=500"));
+		Assert.Equal("12345 not a record", File.ReadAllText(sMrk));
+
 		string sRecord = m.Mnemonic2Stream(MARC8);
 		string sAdded = m.Add_Field_Stream(sRecord, "=500  \\\\$aNote.");
 		Assert.Contains(Lines("=500  \\\\$aNote.\n"), m.MARC2Stream(sAdded));
 		Assert.Equal(sRecord, m.Delete_Field_Stream(sAdded, "=500"));
+		Assert.Equal(sRecord, m.Delete_Field_Stream(sRecord, "=500"));
 	}
 
 	[Fact]

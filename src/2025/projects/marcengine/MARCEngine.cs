@@ -625,7 +625,7 @@ namespace MARCEngine5
 
 			rValue = "";
 
-			if (rc > 0)
+			if (rc >= 0)
 			{
 				StreamReader SR = new StreamReader(tempfile, System.Text.Encoding.GetEncoding(1252), false);
 
@@ -702,6 +702,11 @@ namespace MARCEngine5
 				if (MarcEngine.ReadMarc(ref sSource, ref pSource, out rec) > 0)
 				{
 					sSource = pSource;
+				}
+				else
+				{
+					File.Delete(pSource);
+					return 0;
 				}
 			}
 
@@ -868,6 +873,11 @@ namespace MARCEngine5
 				{
 					sSource = pSource;
 				}
+				else
+				{
+					File.Delete(pSource);
+					return 0;
+				}
 			}
 
 			tmpMarc = GetTempFilePathWithExtension(".tmp");
@@ -886,7 +896,12 @@ namespace MARCEngine5
 			{
 				s = a.ReadLine();
 
-				if (s.Trim().Length == 0 | a.Peek() == -1)
+				if (s.Trim().Length > 0)
+				{
+					tmpParagraph.Add(s);
+				}
+
+				if (tmpParagraph.Count > 0 && (s.Trim().Length == 0 | a.Peek() == -1))
 				{
 					string[] TmpLFields = new string[lfields.Length];
 
@@ -921,10 +936,6 @@ namespace MARCEngine5
 
 					tmpParagraph.Clear();
 
-				}
-				else
-				{
-					tmpParagraph.Add(s);
 				}
 			}
 			a.Close();

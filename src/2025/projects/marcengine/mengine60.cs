@@ -634,13 +634,14 @@ namespace mengine60
 			{
 				char c = s[i];
 				int b = Marc8(c);
+				int iCode = char.IsSurrogatePair(s, i) ? char.ConvertToUtf32(s, i++) : c;
 				int iMark;
 				while (i + 1 < s.Length && (iMark = Marc8(s[i + 1])) >= 0xE0)
 				{
 					sb.Append((char)iMark);
 					i++;
 				}
-				sb.Append(b > -1 ? ((char)b).ToString() : "&#x" + ((int)c).ToString("X4") + ";");
+				sb.Append(b > -1 ? ((char)b).ToString() : "&#x" + iCode.ToString("X4") + ";");
 			}
 			return sb.ToString();
 		}
