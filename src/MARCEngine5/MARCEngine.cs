@@ -113,7 +113,7 @@ namespace MARCEngine5
 		{
 			int s;
 
-			s = MarcFileEx(sSource.ToString(), sDest.ToString(), Convert.ToInt32(MarcFile_Enums.def));
+			s = MarcFileEx(sSource, sDest, (int)MarcFile_Enums.def);
 
 			return s;
 		}
@@ -122,7 +122,7 @@ namespace MARCEngine5
 		{
 			int rValue = 0;
 			int ierrorM;
-			int lSet = Convert.ToInt32(1);
+			int lSet = 1;
 			GetError = 0;
 
 			mengine60.mengine60 MarcEngine = new mengine60.mengine60();
@@ -133,19 +133,19 @@ namespace MARCEngine5
 				switch (lFlag)
 				{
 					case (int)MarcFile_Enums.def:
-						lSet = Convert.ToInt32(1);
+						lSet = 1;
 						break;
 					case (int)MarcFile_Enums.marc8:
-						lSet = Convert.ToInt32(5);
+						lSet = 5;
 						break;
 					case (int)MarcFile_Enums.utf8:
-						lSet = Convert.ToInt32(4);
+						lSet = 4;
 						break;
 					case (int)MarcFile_Enums.raw:
-						lSet = Convert.ToInt32(2);
+						lSet = 2;
 						break;
 					default:
-						lSet = Convert.ToInt32(1);
+						lSet = 1;
 						break;
 				}
 				rValue = MarcEngine.ReadMarc(ref sSource, ref sDest, out ierrorM, lSet);
@@ -164,7 +164,7 @@ namespace MARCEngine5
 		public int MMaker(string sSource, string sDest)
 		{
 			int r;
-			r = MMakerEx(sSource, sDest, Convert.ToInt32(MMaker_Enums.def));
+			r = MMakerEx(sSource, sDest, (int)MMaker_Enums.def);
 			return r;
 		}
 
@@ -172,7 +172,7 @@ namespace MARCEngine5
 		{
 			int rValue = 0;
 			int iErrorM;
-			int lSet = 1;
+			int lSet = DEFAULT_SET;
 			GetError = 0;
 
 			mengine60.mengine60 MarcEngine = new mengine60.mengine60();
@@ -183,16 +183,16 @@ namespace MARCEngine5
 				switch (lFlag)
 				{
 					case (int)MMaker_Enums.def:
-						lSet = 1;
+						lSet = DEFAULT_SET;
 						break;
 					case (int)MMaker_Enums.marc8:
-						lSet = 3;
+						lSet = MARC8_SET;
 						break;
 					case (int)MMaker_Enums.utf8:
-						lSet = 2;
+						lSet = UTF8_SET;
 						break;
 					default:
-						lSet = 1;
+						lSet = DEFAULT_SET;
 						break;
 				}
 
@@ -326,7 +326,7 @@ namespace MARCEngine5
 		public string ReadMARC21XMLStream(string sXML, string sXSLT, bool bRemote, int lFlag)
 		{
 			int iErrorM;
-			int lSet = 1;
+			int lSet = DEFAULT_SET;
 			GetError = 0;
 			string ReturnValue = "";
 
@@ -339,16 +339,16 @@ namespace MARCEngine5
 				switch (lFlag)
 				{
 					case (int)MMaker_Enums.def:
-						lSet = 1;
+						lSet = DEFAULT_SET;
 						break;
 					case (int)MMaker_Enums.marc8:
-						lSet = 3;
+						lSet = MARC8_SET;
 						break;
 					case (int)MMaker_Enums.utf8:
-						lSet = 2;
+						lSet = UTF8_SET;
 						break;
 					default:
-						lSet = 1;
+						lSet = DEFAULT_SET;
 						break;
 				}
 			}
@@ -383,7 +383,7 @@ namespace MARCEngine5
 		{
 			int rValue;
 
-			rValue = ReadMARC21XML(sSource, sDest, XSLT, Convert.ToInt32(1));
+			rValue = ReadMARC21XML(sSource, sDest, XSLT, DEFAULT_SET);
 
 
 			return rValue;
@@ -421,7 +421,7 @@ namespace MARCEngine5
 		{
 			int rValue;
 
-			rValue = XML2MARC(sSource, sDest, sXSLT, sMARCXSLT, Convert.ToInt32(1));
+			rValue = XML2MARC(sSource, sDest, sXSLT, sMARCXSLT, DEFAULT_SET);
 			return rValue;
 		}
 
@@ -982,10 +982,10 @@ namespace MARCEngine5
 
 		public string ChangeStringEncoding(string sString, int dCodePage, int fCodePage)
 		{
-			if (dCodePage == Convert.ToInt32(MarcFile_Enums.marc8))
+			if (dCodePage == (int)MarcFile_Enums.marc8)
 			{
 				//From
-				if (fCodePage == Convert.ToInt32(MarcFile_Enums.utf8))
+				if (fCodePage == (int)MarcFile_Enums.utf8)
 				{
 					//To UTF-8
 					byte[] convertme = Encoding.GetEncoding(1252).GetBytes(sString);
@@ -1002,9 +1002,9 @@ namespace MARCEngine5
 					return Encoding.GetEncoding(fCodePage).GetString(ConvertedChars);
 				}
 			}
-			else if (dCodePage == Convert.ToInt32(MarcFile_Enums.utf8))
+			else if (dCodePage == (int)MarcFile_Enums.utf8)
 			{
-				if (fCodePage == Convert.ToInt32(MarcFile_Enums.marc8))
+				if (fCodePage == (int)MarcFile_Enums.marc8)
 				{
 					//##Converting a Unicode string To a byte array
 
@@ -1041,7 +1041,7 @@ namespace MARCEngine5
 			string gtmpDest = GetTempFilePathWithExtension(".tmp");
 
 			StreamWriter w = null;
-			if (lFlag == 1)
+			if (lFlag == DEFAULT_SET)
 			{
 				if (ContainsUnicodeCharacter(sMARC))
 				{
@@ -1052,7 +1052,7 @@ namespace MARCEngine5
 					w = new StreamWriter(gtmpSource, false, Encoding.GetEncoding(1252));
 				}
 			}
-			else if (lFlag == 2)
+			else if (lFlag == UTF8_SET)
 			{
 				w = new StreamWriter(gtmpSource, false, new UTF8Encoding(false));
 			}
@@ -1113,7 +1113,7 @@ namespace MARCEngine5
 			if (rc > 0)
 			{
 				StreamReader SR = null;
-				if (lFlag != 2)
+				if (lFlag != UTF8_SET)
 				{
 					SR = new StreamReader(gtmpDest, Encoding.GetEncoding(1252));
 				}
