@@ -111,11 +111,7 @@ namespace MARCEngine5
 
 		public int MarcFile(string sSource, string sDest)
 		{
-			int s;
-
-			s = MarcFileEx(sSource, sDest, (int)MarcFile_Enums.def);
-
-			return s;
+			return MarcFileEx(sSource, sDest, (int)MarcFile_Enums.def);
 		}
 
 		public int MarcFileEx(string sSource, string sDest, int lFlag)
@@ -163,9 +159,7 @@ namespace MARCEngine5
 		///<summary>Import an MMaker File</summary>
 		public int MMaker(string sSource, string sDest)
 		{
-			int r;
-			r = MMakerEx(sSource, sDest, (int)MMaker_Enums.def);
-			return r;
+			return MMakerEx(sSource, sDest, (int)MMaker_Enums.def);
 		}
 
 		public int MMakerEx(string sSource, string sDest, int lFlag)
@@ -210,10 +204,7 @@ namespace MARCEngine5
 
 		public int XMLFile(string sSource, string sDest)
 		{
-			int rValue;
-			rValue = MARC2MARC21XML(sSource, sDest, true);
-
-			return rValue;
+			return MARC2MARC21XML(sSource, sDest, true);
 		}
 
 		public string MARC2MARC21XML_Stream(string sMARC, bool bNamespace, int lFlag = 1)
@@ -381,12 +372,7 @@ namespace MARCEngine5
 
 		public int MARCXMLtoMARC(string sSource, string sDest, string XSLT)
 		{
-			int rValue;
-
-			rValue = ReadMARC21XML(sSource, sDest, XSLT, DEFAULT_SET);
-
-
-			return rValue;
+			return ReadMARC21XML(sSource, sDest, XSLT, DEFAULT_SET);
 		}
 
 		public int ReadMARC21XML(string sSource, string sDest, string sXSLT, int lFlag)
@@ -419,10 +405,7 @@ namespace MARCEngine5
 
 		public int XMLtoMARC(string sSource, string sDest, string sXSLT, string sMARCXSLT)
 		{
-			int rValue;
-
-			rValue = XML2MARC(sSource, sDest, sXSLT, sMARCXSLT, DEFAULT_SET);
-			return rValue;
+			return XML2MARC(sSource, sDest, sXSLT, sMARCXSLT, DEFAULT_SET);
 		}
 
 		public int XML2MARC(string sSource, string sDest, string sXSLT, string sMARCXSLT, int lFlag)
@@ -547,36 +530,14 @@ namespace MARCEngine5
 		}
 		public string Export_Tabbed_MARC_Stream(string str, string sArgs, int IsMARC = 1)
 		{
-			bool f = false;
-			if (IsMARC == 1)
-			{
-				f = true;
-			}
-			else
-			{
-				f = false;
-			}
-			mengine60.mengine60 t = new mengine60.mengine60();
-			return t.Delimited_Output_Stream(ref str, ref sArgs, f);
+			mengine60.mengine60 MarcEngine = new mengine60.mengine60();
+			return MarcEngine.Delimited_Output_Stream(ref str, ref sArgs, IsMARC == 1);
 		}
 
 		public int Export_Tabbed_MARC(string sSource, string sArgs, string sDest, int IsMARC = 1)
 		{
-			int r = 0;
-
-			bool f = false;
-
-			if (IsMARC == 1)
-			{
-				f = true;
-			}
-			else
-			{
-				f = false;
-			}
-
-			mengine60.mengine60 f60 = new mengine60.mengine60();
-			r = f60.Delimited_Output(ref sSource, ref sDest, ref sArgs, f);
+			mengine60.mengine60 MarcEngine = new mengine60.mengine60();
+			int r = MarcEngine.Delimited_Output(ref sSource, ref sDest, ref sArgs, IsMARC == 1);
 
 
 
