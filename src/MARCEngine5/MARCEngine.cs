@@ -33,9 +33,9 @@ namespace MARCEngine5
 
 		public void ConvertFile(string Source, string Dest, int codepage)
 		{
-			mengine60.mengine60 test = new mengine60.mengine60();
+			mengine60.mengine60 MarcEngine = new mengine60.mengine60();
 
-			test.CharacterConversion(Source, Dest, codepage);
+			MarcEngine.CharacterConversion(Source, Dest, codepage);
 		}
 		private string pTempPath = "";
 		private string pgXSLTError = "";
@@ -438,10 +438,10 @@ namespace MARCEngine5
 			GetError = 0;
 
 			string gtmpSource;
-			string gtmptDest;
+			string gtmpDest;
 
 			gtmpSource = GetTempFilePathWithExtension(".tmp");
-			gtmptDest = GetTempFilePathWithExtension(".tmp");
+			gtmpDest = GetTempFilePathWithExtension(".tmp");
 
 			StreamWriter w = new StreamWriter(gtmpSource, false, Encoding.GetEncoding(1252));
 			w.Write(sMARC);
@@ -452,7 +452,7 @@ namespace MARCEngine5
 			MarcEngine.Set_XSLT_Engine = (mengine60.mengine60.XSLT_ENGINE)this.pxslt;
 			try
 			{
-				MarcEngine.ReadMARCtoXML(ref gtmpSource, ref gtmptDest, ref sXSLT, out ierrorM);
+				MarcEngine.ReadMARCtoXML(ref gtmpSource, ref gtmpDest, ref sXSLT, out ierrorM);
 			}
 			catch
 			{
@@ -460,7 +460,7 @@ namespace MARCEngine5
 				try
 				{
 					System.IO.File.Delete(gtmpSource);
-					System.IO.File.Delete(gtmptDest);
+					System.IO.File.Delete(gtmpDest);
 				}
 				catch { }
 
@@ -471,9 +471,9 @@ namespace MARCEngine5
 
 			string sbFile = "";
 
-			if (System.IO.File.Exists(gtmptDest) == true)
+			if (System.IO.File.Exists(gtmpDest) == true)
 			{
-				StreamReader SR = new StreamReader(gtmptDest, Encoding.UTF8, false);
+				StreamReader SR = new StreamReader(gtmpDest, Encoding.UTF8, false);
 				sbFile = SR.ReadToEnd();
 				SR.Close();
 			}
@@ -481,7 +481,7 @@ namespace MARCEngine5
 			try
 			{
 				File.Delete(gtmpSource);
-				File.Delete(gtmptDest);
+				File.Delete(gtmpDest);
 			}
 			catch { }
 
@@ -625,15 +625,15 @@ namespace MARCEngine5
 		{
 			int rValue = 0;
 
-			System.IO.FileInfo s1 = new System.IO.FileInfo(sSource);
+			System.IO.FileInfo FI = new System.IO.FileInfo(sSource);
 
-			if (s1.Exists == false)
+			if (FI.Exists == false)
 			{
 				return -99;
 			}
 			else
 			{
-				s1 = null;
+				FI = null;
 			}
 
 			if (sFields.Length == 0 | sFields.IndexOf("=") < 0)
@@ -678,12 +678,12 @@ namespace MARCEngine5
 			string[] lfields = sFields.Split("\t".ToCharArray());
 
 			string s = "";
-			StreamReader a = new StreamReader(tmpMarc, System.Text.Encoding.GetEncoding(1252));
-			StreamWriter b = new StreamWriter(sSource, false, System.Text.Encoding.GetEncoding(1252));
+			StreamReader SR = new StreamReader(tmpMarc, System.Text.Encoding.GetEncoding(1252));
+			StreamWriter SW = new StreamWriter(sSource, false, System.Text.Encoding.GetEncoding(1252));
 
-			while (a.Peek() > -1)
+			while (SR.Peek() > -1)
 			{
-				s = a.ReadLine();
+				s = SR.ReadLine();
 
 				if (s.Trim().Length > 0)
 				{
@@ -699,18 +699,18 @@ namespace MARCEngine5
 
 					if (s.Length > 0)
 					{
-						b.WriteLine(s);
+						SW.WriteLine(s);
 					}
 				}
 				else
 				{
-					b.WriteLine(s);
+					SW.WriteLine(s);
 				}
 
 			}
 
-			a.Close();
-			b.Close();
+			SR.Close();
+			SW.Close();
 
 			if (bASmarc == true)
 			{
@@ -850,19 +850,19 @@ namespace MARCEngine5
 			Array.Sort(lfields);
 
 			string s = "";
-			StreamReader a = new StreamReader(tmpMarc, System.Text.Encoding.GetEncoding(1252));
-			StreamWriter b = new StreamWriter(sSource, false, System.Text.Encoding.GetEncoding(1252));
+			StreamReader SR = new StreamReader(tmpMarc, System.Text.Encoding.GetEncoding(1252));
+			StreamWriter SW = new StreamWriter(sSource, false, System.Text.Encoding.GetEncoding(1252));
 
-			while (a.Peek() > -1)
+			while (SR.Peek() > -1)
 			{
-				s = a.ReadLine();
+				s = SR.ReadLine();
 
 				if (s.Trim().Length > 0)
 				{
 					tmpParagraph.Add(s);
 				}
 
-				if (tmpParagraph.Count > 0 && (s.Trim().Length == 0 | a.Peek() == -1))
+				if (tmpParagraph.Count > 0 && (s.Trim().Length == 0 | SR.Peek() == -1))
 				{
 					string[] TmpLFields = new string[lfields.Length];
 
@@ -890,17 +890,17 @@ namespace MARCEngine5
 
 					String x = string.Join(System.Environment.NewLine, tmpParagraph.ToArray(typeof(string)) as string[]);
 
-					b.WriteLine(x);
+					SW.WriteLine(x);
 
 					rValue += 1;
-					b.WriteLine("");
+					SW.WriteLine("");
 
 					tmpParagraph.Clear();
 
 				}
 			}
-			a.Close();
-			b.Close();
+			SR.Close();
+			SW.Close();
 
 			if (bASmarc == true)
 			{
@@ -1306,29 +1306,29 @@ namespace MARCEngine5
 		{
 			string tmpStr = "";
 			int num = -1;
-			System.Text.StringBuilder ipsum = new System.Text.StringBuilder();
+			System.Text.StringBuilder buffer = new System.Text.StringBuilder();
 			int endOfRecordIndex = 0;
 			char[] cbuf = new char[1024];
 
 			while (((StreamReader)StreamObject).Peek() > -1)
 			{
-				// Read a large chunk and store it
+				// Read a character and store it
 				num = ((StreamReader)StreamObject).Read(cbuf, 0, 1);
-				ipsum.Append(cbuf, 0, num);
+				buffer.Append(cbuf, 0, num);
 
 				// Check our buffer for an end of record separator
-				endOfRecordIndex = cbuf[0] == '\u001d' ? ipsum.Length - 1 : -1;
+				endOfRecordIndex = cbuf[0] == '\u001d' ? buffer.Length - 1 : -1;
 
 				while (endOfRecordIndex > -1)
 				{
 					// Extract the record
-					tmpStr = ipsum.ToString().Substring(0, endOfRecordIndex + 1);
+					tmpStr = buffer.ToString().Substring(0, endOfRecordIndex + 1);
 
 					// Remove the record from our accumulated buffer
-					ipsum.Remove(0, tmpStr.Length);
+					buffer.Remove(0, tmpStr.Length);
 
-					// Set the read pointer backwards by whatever amount the end of our ipsum buffer is (after removing a record)
-					((StreamReader)StreamObject).BaseStream.Seek(-(((StreamReader)StreamObject).CurrentEncoding.GetByteCount(ipsum.ToString())), SeekOrigin.Current);
+					// Set the read pointer backwards by whatever amount the end of our buffer is (after removing a record)
+					((StreamReader)StreamObject).BaseStream.Seek(-(((StreamReader)StreamObject).CurrentEncoding.GetByteCount(buffer.ToString())), SeekOrigin.Current);
 
 					//return our record
 					return tmpStr;
