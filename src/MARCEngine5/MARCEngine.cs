@@ -530,8 +530,7 @@ namespace MARCEngine5
 		}
 		public string Export_Tabbed_MARC_Stream(string str, string sArgs, int IsMARC = 1)
 		{
-			mengine60.mengine60 MarcEngine = new mengine60.mengine60();
-			return MarcEngine.Delimited_Output_Stream(ref str, ref sArgs, IsMARC == 1);
+			return Delimited_Output_Stream(str, sArgs, IsMARC == 1);
 		}
 
 		public int Export_Tabbed_MARC(string sSource, string sArgs, string sDest, int IsMARC = 1)
