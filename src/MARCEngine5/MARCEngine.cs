@@ -1326,9 +1326,6 @@ namespace MARCEngine5
 					// Remove the record from our accumulated buffer
 					buffer.Remove(0, tmpStr.Length);
 
-					// Set the read pointer backwards by whatever amount the end of our buffer is (after removing a record)
-					((StreamReader)StreamObject).BaseStream.Seek(-(((StreamReader)StreamObject).CurrentEncoding.GetByteCount(buffer.ToString())), SeekOrigin.Current);
-
 					//return our record
 					return tmpStr;
 				}
